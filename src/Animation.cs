@@ -347,6 +347,6 @@ public static class Localizer
    {
       return string.Join(",",
          System.Text.RegularExpressions.Regex.Matches(s, @"\{\d\}")
-            .Select(m => m.Value).Distinct().Order());
+            .Cast<System.Text.RegularExpressions.Match>().Select(m => m.Value).Distinct().Order());
    }
 }

@@ -235,7 +235,7 @@ internal sealed class FenetrePrincipale : Form
     LireReglages();
     Brancher();
 
-    cmbLangue.SelectedIndex = Array.FindIndex(Localizer.Langues, l => l.code == Localizer.Code);
+    cmbLangue.SelectedIndex = Array.FindIndex(Localizer.Langues, l => l.Code == Localizer.Code);
     AppliquerTextes();
     Remplir();
     Shown += async (_, _) => await ChercherMajAsync(montrer: false);
@@ -245,7 +245,8 @@ internal sealed class FenetrePrincipale : Form
   /// plus petit: grand écran = grande fenêtre.</summary>
   private void AgrandirSelonEcran(Control colonne, Control zoneBande)
   {
-    var facteur = (float)DeviceDpi / 96f;
+    using var g = CreateGraphics();
+    var facteur = g.DpiX / 96f;
     if (facteur <= 1.01f)
     {
       return;
@@ -428,9 +429,9 @@ internal sealed class FenetrePrincipale : Form
 
     cmbLangue.SelectedIndexChanged += (_, _) =>
     {
-      if (cmbLangue.SelectedIndex >= 0 && Localizer.Langues[cmbLangue.SelectedIndex].code != Localizer.Code)
+      if (cmbLangue.SelectedIndex >= 0 && Localizer.Langues[cmbLangue.SelectedIndex].Code != Localizer.Code)
       {
-        Localizer.Choisir(Localizer.Langues[cmbLangue.SelectedIndex].code);
+        Localizer.Choisir(Localizer.Langues[cmbLangue.SelectedIndex].Code);
         reglages.Langue = Localizer.Code;
         reglages.Enregistrer();
         AppliquerTextes();

@@ -139,8 +139,8 @@ namespace AnimationFacile
                 HttpCompletionOption.ResponseHeadersRead, delai.Token);
             reponse.EnsureSuccessStatusCode();
             using IncrementalHash empreinte = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-            await using Stream entree = await reponse.Content.ReadAsStreamAsync(delai.Token);
-            await using FileStream sortie = File.Create(zip);
+            using Stream entree = await reponse.Content.ReadAsStreamAsync(delai.Token);
+            using FileStream sortie = File.Create(zip);
             byte[] tampon = new byte[81920];
             long recu = 0;
             int pourcent = -1;
