@@ -225,6 +225,7 @@ public static class Moteur
     public static Bitmap Miniature(IMagickImage<byte> image, int w, int h)
     {
         using var copie = image.Clone();
+        copie.Depth = 8;   // EnBitmap lit 8 bits par canal (une image à 1 bit en donnerait moins)
         copie.Resize(new MagickGeometry((uint)Math.Max(1, w), (uint)Math.Max(1, h)) { IgnoreAspectRatio = true });
         return EnBitmap(copie);
     }
