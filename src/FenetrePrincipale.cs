@@ -106,7 +106,7 @@ internal sealed class FenetrePrincipale : Form
   {
     reglages = Reglages.Charger();
 
-    miseAJour = new MiseAJour(sourceMaj ?? "https://maj.example/version.json");
+    miseAJour = new MiseAJour(sourceMaj ?? MiseAJour.SourceOfficielle);
     Font = new Font("Segoe UI", 10f);
     ClientSize = new Size(1280, 840);
     MinimumSize = new Size(1000, 680);
@@ -1356,6 +1356,20 @@ internal sealed class FenetrePrincipale : Form
       {
         return;
       }
+    }
+
+    if (!MiseAJour.InstallationAutomatique)
+    {
+      // Hors de Windows, on ne remplace pas le programme soi-même: la page des téléchargements.
+      try
+      {
+        Process.Start(new ProcessStartInfo(MiseAJour.PageTelechargement) { UseShellExecute = true });
+      }
+      catch
+      {
+        // Pas de navigateur: le bouton reste tel quel.
+      }
+      return;
     }
 
     var question = MessageBox.Show(this, Localizer.Format("maj.question", nouvelleVersion.Version.ToString(3)),
