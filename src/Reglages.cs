@@ -29,6 +29,8 @@ public sealed class Reglages
 
     private static string Fichier => Path.Combine(DossierDonnees, "reglages.json");
 
+    private static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
+
     /// <summary>Les réglages enregistrés ; ceux par défaut si le fichier manque ou ne se lit pas.</summary>
     public static Reglages Charger()
     {
@@ -47,7 +49,7 @@ public sealed class Reglages
         try
         {
             Directory.CreateDirectory(DossierDonnees);
-            File.WriteAllText(Fichier, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(Fichier, JsonSerializer.Serialize(this, Options));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }

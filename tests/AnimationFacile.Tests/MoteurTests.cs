@@ -12,7 +12,7 @@ public class MoteurTests : Essai
     private static List<Trame> Trames()
         => [.. Couleurs.Select((c, i) => new Trame { Image = new MagickImage(new MagickColor(c), 40, 30), Duree = Durees[i], Nom = c })];
 
-    /// <summary>Vrai si le pixel a la couleur attendue, à quelques niveaux près (le rééchantillonnage arrondit).</summary>
+    /// <summary>Vérifie que le pixel a la couleur attendue, à quelques niveaux près (le rééchantillonnage arrondit).</summary>
     private static void Couleur(string attendue, IMagickImage<byte> image, int x, int y)
     {
         using var pixels = image.GetPixels();
