@@ -1,4 +1,6 @@
 using System.Buffers.Binary;
+using System.Drawing;
+using System.Drawing.Imaging;
 using ImageMagick;
 
 namespace AnimationFacile.Tests;
@@ -96,6 +98,21 @@ public class MoteurTests : Essai
             Assert.Equal((80u, 60u), (image.Width, image.Height));
             Couleur(Couleurs[i], image, 40, 30);
         }
+    }
+
+    [Fact]
+    public void UneImageColleeGardeSesCouleursEtSaTransparence()
+    {
+        using var collee = new Bitmap(3, 2, PixelFormat.Format32bppArgb);
+        collee.SetPixel(0, 0, Color.FromArgb(255, 255, 0, 0));
+        collee.SetPixel(2, 1, Color.FromArgb(128, 0, 0, 255));
+
+        using var image = Moteur.DepuisBitmap(collee);
+
+        Assert.Equal((3u, 2u), (image.Width, image.Height));
+        Couleur("red", image, 0, 0);
+        Couleur("#0000FF80", image, 2, 1);
+        Couleur("#00000000", image, 1, 0);
     }
 
     [Theory]
