@@ -330,6 +330,7 @@ internal sealed class FenetrePrincipale : Form
     chkProportions.Text = Localizer.Translate("proportions");
     btnTaillePremiere.Text = Localizer.Translate("taillePremiere");
     lblPlacement.Text = Localizer.Translate("placement");
+    remplissage = true;
     int ip = cmbPlacement.SelectedIndex;
     cmbPlacement.Items.Clear();
     cmbPlacement.Items.AddRange(new object[] { Localizer.Translate("pl.ajuster"), Localizer.Translate("pl.remplir"), Localizer.Translate("pl.etirer"), Localizer.Translate("pl.centrer") });
@@ -345,6 +346,7 @@ internal sealed class FenetrePrincipale : Form
       cmbLectures.Items.Add(Localizer.Format("fois", n));
     }
     cmbLectures.SelectedIndex = il < 0 ? Math.Max(0, Array.IndexOf(Lectures, reglages.Lectures)) : il;
+    remplissage = false;
 
     btnGif.Text = Localizer.Translate("gif");
     chkTramage.Text = Localizer.Translate("tramage");

@@ -35,10 +35,15 @@ public class LangueEtReglagesTests : Essai
         reglages.Largeur = 123;
         reglages.Placement = Placement.Centrer;
         reglages.FondTransparent = false;
+        reglages.Lectures = 3;
         reglages.FondR = 10;
         reglages.DossierImages = Dossier;
         reglages.Langue = "ja";
         reglages.Enregistrer();
+        Assert.Equivalent(reglages, Reglages.Charger());
+
+        // La fenêtre qui s'ouvre les montre sans les réécrire.
+        using (new FenetrePrincipale()) { }
         Assert.Equivalent(reglages, Reglages.Charger());
 
         File.WriteAllText(Path.Combine(Reglages.DossierDonnees, "reglages.json"), "{ pas du JSON");
