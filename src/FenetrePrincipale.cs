@@ -1336,7 +1336,11 @@ internal sealed class FenetrePrincipale : Form
     }
     catch
     {
-      // Pas de réseau ce jour-là: le bouton reste tel quel.
+      // Pas de réseau ce jour-là: le bouton reste tel quel; sur demande, on le dit.
+      if (montrer)
+      {
+        MessageBox.Show(this, Localizer.Translate("maj.echec"), "Animation Facile", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+      }
     }
     finally
     {

@@ -58,7 +58,7 @@ namespace AnimationFacile
                 if (_etag != null) requete.Headers.TryAddWithoutValidation("If-None-Match", _etag);
                 using HttpResponseMessage reponse = await ClientLeger.SendAsync(requete, limite.Token);
                 if (reponse.StatusCode == HttpStatusCode.NotModified) return _connue;
-                if (!reponse.IsSuccessStatusCode) return _connue;
+                reponse.EnsureSuccessStatusCode();
                 string texte = await reponse.Content.ReadAsStringAsync(limite.Token);
                 _connue = Lire(texte);
                 _etag = reponse.Headers.ETag?.ToString();
@@ -69,6 +69,7 @@ namespace AnimationFacile
                 or ArgumentException or KeyNotFoundException or InvalidOperationException)
             {
                 annulation.ThrowIfCancellationRequested();
+                if (_connue == null) throw;
                 return _connue;
             }
         }

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -81,6 +82,9 @@ public class MiseAJourTests : Essai
         string actuelle = MiseAJour.Actuelle.ToString(3);
         Assert.Null(await new MiseAJour(serveur.Version(actuelle, serveur.Adresse + "paquet.zip", 1234, Empreinte)).ChercherAsync(CancellationToken.None));
         Assert.Null(await new MiseAJour(serveur.Version("9.9.9", "https://ailleurs.example/paquet.zip", 1234, Empreinte)).ChercherAsync(CancellationToken.None));
+
+        // Une recherche qui échoue n'est pas prise pour « rien de neuf ».
+        await Assert.ThrowsAsync<HttpRequestException>(() => new MiseAJour(serveur.Adresse + "absent.json").ChercherAsync(CancellationToken.None));
     }
 
     [Fact]
