@@ -48,7 +48,7 @@ internal sealed class Apercu : Control
         using (SolidBrush c1 = new(System.Drawing.Color.FromArgb(238, 238, 238)), c2 = new(System.Drawing.Color.FromArgb(204, 204, 204)))
         {
             g.FillRectangle(c1, dest);
-            Region clip = g.Clip;
+            using Region clip = g.Clip;
             g.SetClip(dest);
             for (int y = dest.Top; y < dest.Bottom; y += 10)
                 for (int x = dest.Left + ((y - dest.Top) / 10) % 2 * 10; x < dest.Right; x += 20)

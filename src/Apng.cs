@@ -291,6 +291,11 @@ public static class Apng
                 }
             }
         }
+        catch
+        {
+            foreach (var (image, _) in resultat) image.Dispose();
+            throw;
+        }
         finally
         {
             toile.Dispose();
