@@ -789,9 +789,9 @@ internal sealed class FenetrePrincipale : Form
       return;
     }
     Lire(false);
-    var before = historique.Pop();
+    var etatPrecedent = historique.Pop();
     trames.Clear();
-    foreach (var (t, duree) in before)
+    foreach (var (t, duree) in etatPrecedent)
     {
       t.Duree = duree;
       trames.Add(t);
@@ -827,8 +827,8 @@ internal sealed class FenetrePrincipale : Form
     {
       trames.RemoveAt(i);
     }
-    int approximatif = Math.Min(indices.Last(), trames.Count - 1);
-    Remplir(debut: approximatif, choisir: approximatif >= 0 ? 1 : 0);
+    int suivante = Math.Min(indices.Last(), trames.Count - 1);
+    Remplir(debut: suivante, choisir: suivante >= 0 ? 1 : 0);
   }
 
   private void Deplacer(int sens)
@@ -1092,13 +1092,13 @@ internal sealed class FenetrePrincipale : Form
 
     // Damier derrière l'image (dans le cadre, pas partout).
     var cadre = new Rectangle((taille.Width - w) / 2, (taille.Height - h) / 2, w, h);
-    using var jaune = new SolidBrush(Color.FromArgb(214, 214, 214));
+    using var gris = new SolidBrush(Color.FromArgb(214, 214, 214));
     g.FillRectangle(Brushes.White, cadre);
     for (int y = cadre.Top; y < cadre.Bottom; y += 6)
     {
       for (int x = cadre.Left + ((y - cadre.Top) / 6 % 2) * 6; x < cadre.Right; x += 12)
       {
-        g.FillRectangle(jaune, x, y, Math.Min(6, cadre.Right - x), Math.Min(6, cadre.Bottom - y));
+        g.FillRectangle(gris, x, y, Math.Min(6, cadre.Right - x), Math.Min(6, cadre.Bottom - y));
       }
     }
     g.DrawImage(mini, cadre);
@@ -1390,9 +1390,9 @@ internal sealed class FenetrePrincipale : Form
     try
     {
       var v = nouvelleVersion;
-      string nouveauDossier = await Task.Run(() => MiseAJour.PreparerAsync(v, Reglages.DossierDonnees, avancement, CancellationToken.None));
+      string nouvelExe = await Task.Run(() => MiseAJour.PreparerAsync(v, Reglages.DossierDonnees, avancement, CancellationToken.None));
       reglages.Enregistrer();
-      MiseAJour.RemplacerEtRelancer(nouveauDossier);
+      MiseAJour.RemplacerEtRelancer(nouvelExe);
       Application.Exit();
     }
     catch

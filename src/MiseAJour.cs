@@ -113,8 +113,8 @@ namespace AnimationFacile
                     e.ExtractToFile(nouveau, true);
                 }
 
-                string? commentaire = FileVersionInfo.GetVersionInfo(nouveau).ProductVersion?.Split('+')[0];
-                if (commentaire == null || Normaliser(Version.Parse(commentaire)) != v.Version
+                string? versionProduit = FileVersionInfo.GetVersionInfo(nouveau).ProductVersion?.Split('+')[0];
+                if (versionProduit == null || Normaliser(Version.Parse(versionProduit)) != v.Version
                     || v.Version <= Actuelle)
                 {
                     throw new InvalidDataException("mauvaise version dans le paquet");

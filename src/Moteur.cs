@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 using Color = System.Drawing.Color;
 using Point = System.Drawing.Point;
 using Rectangle = System.Drawing.Rectangle;
-using System.Runtime.InteropServices;
 using ImageMagick;
 
 namespace AnimationFacile;
@@ -54,8 +53,8 @@ public static class Moteur
         {
             var maison = Apng.Lire(chemin);
             for (int i = 0; i < maison.Count; i++)
-                trames.Add(new Trame { Image = maison[i].Item1,
-                                       Duree = Limiter(maison[i].Item2, dureeParDefaut),
+                trames.Add(new Trame { Image = maison[i].Image,
+                                       Duree = Limiter(maison[i].DureeMs, dureeParDefaut),
                                        Nom = $"{nom} ({i + 1})" });
             if (trames.Count > 0) return trames;
             // (sans trame lue, le fichier passe par le lecteur commun)
@@ -102,9 +101,9 @@ public static class Moteur
     {
         int w = Math.Max(1, (int)Math.Round(r.Largeur * echelle));
         int h = Math.Max(1, (int)Math.Round(r.Hauteur * echelle));
-        var cave = new MagickImage(r.FondTransparent ? MagickColors.Transparent
-                                                     : MagickColor.FromRgb(r.FondR, r.FondG, r.FondB),
-                                   (uint)w, (uint)h);
+        var toile = new MagickImage(r.FondTransparent ? MagickColors.Transparent
+                                                      : MagickColor.FromRgb(r.FondR, r.FondG, r.FondB),
+                                    (uint)w, (uint)h);
 
         int sw = (int)source.Width, sh = (int)source.Height;
         double facteur = r.Placement switch
@@ -118,16 +117,16 @@ public static class Moteur
         int dx = (w - dw) / 2, dy = (h - dh) / 2;
 
         if (dw == sw && dh == sh)
-            cave.Composite(source, dx, dy, CompositeOperator.Over);
+            toile.Composite(source, dx, dy, CompositeOperator.Over);
         else
         {
             using var copie = source.Clone();
             copie.FilterType = FilterType.Lanczos;
             copie.Resize(new MagickGeometry((uint)dw, (uint)dh) { IgnoreAspectRatio = true });
-            cave.Composite(copie, dx, dy, CompositeOperator.Over);
+            toile.Composite(copie, dx, dy, CompositeOperator.Over);
         }
-        if (!r.FondTransparent) cave.Alpha(AlphaAction.Off);   // fond opaque = pas d'alpha
-        return cave;
+        if (!r.FondTransparent) toile.Alpha(AlphaAction.Off);   // fond opaque = pas d'alpha
+        return toile;
     }
 
     // --- Enregistrement ------------------------------------------------
