@@ -51,7 +51,7 @@ internal sealed class FenetrePrincipale : Form
   private readonly Label lblPlacement = Etiquette();
   private readonly Label lblLectures = Etiquette();
   private readonly Label lblQualite = Etiquette();
-  private readonly NumericUpDown numDuree = new() { Minimum = 20, Maximum = 60000, Increment = 10, Width = 90 };
+  private readonly NumericUpDown numDuree = new() { Minimum = Moteur.DureeMin, Maximum = Moteur.DureeMax, Increment = 10, Width = 90 };
   private readonly NumericUpDown numParSeconde = new() { Minimum = 1, Maximum = 50, Width = 70, Value = 10 };
   private readonly Button btnToutes = Bouton();
   private readonly Button btnParSeconde = Bouton();
@@ -380,7 +380,7 @@ internal sealed class FenetrePrincipale : Form
     remplissage = true;
     numLargeur.Value = Math.Clamp(reglages.Largeur, 1, 8000);
     numHauteur.Value = Math.Clamp(reglages.Hauteur, 1, 8000);
-    numDuree.Value = Math.Clamp(reglages.DureeParDefaut, 20, 60000);
+    numDuree.Value = Math.Clamp(reglages.DureeParDefaut, Moteur.DureeMin, Moteur.DureeMax);
     chkTransparent.Checked = reglages.FondTransparent;
 
     chkTramage.Checked = reglages.Tramage;
@@ -495,7 +495,7 @@ internal sealed class FenetrePrincipale : Form
 
     btnParSeconde.Click += (_, _) =>
     {
-      int d = Math.Clamp((int)Math.Round(1000d / (double)numParSeconde.Value), 20, 60000);
+      int d = Math.Clamp((int)Math.Round(1000d / (double)numParSeconde.Value), Moteur.DureeMin, Moteur.DureeMax);
       remplissage = true;
       numDuree.Value = d;
       remplissage = false;
@@ -567,7 +567,7 @@ internal sealed class FenetrePrincipale : Form
         Lire(false);
         position = i;
         remplissage = true;
-        numDuree.Value = Math.Clamp(trames[i].Duree, 20, 60000);
+        numDuree.Value = Math.Clamp(trames[i].Duree, Moteur.DureeMin, Moteur.DureeMax);
         remplissage = false;
       }
       Montrer();
@@ -1049,7 +1049,7 @@ internal sealed class FenetrePrincipale : Form
 
     if (bande.SelectedIndices.Count > 0)
     {
-      numDuree.Value = Math.Clamp(trames[bande.SelectedIndices[0]].Duree, 20, 60000);
+      numDuree.Value = Math.Clamp(trames[bande.SelectedIndices[0]].Duree, Moteur.DureeMin, Moteur.DureeMax);
     }
     remplissage = false;
 
@@ -1141,7 +1141,7 @@ internal sealed class FenetrePrincipale : Form
     apercu.Image = bmp;
     if (minuterie.Enabled)
     {
-      minuterie.Interval = Math.Max(20, t.Duree);
+      minuterie.Interval = Math.Max(Moteur.DureeMin, t.Duree);
     }
     MettreAJourEtat();
   }
@@ -1158,7 +1158,7 @@ internal sealed class FenetrePrincipale : Form
     bande.Items[position].Selected = true;
     bande.Items[position].Focused = true;
     bande.EnsureVisible(position);
-    numDuree.Value = Math.Clamp(trames[position].Duree, 20, 60000);
+    numDuree.Value = Math.Clamp(trames[position].Duree, Moteur.DureeMin, Moteur.DureeMax);
     remplissage = false;
     Montrer();
   }
@@ -1171,7 +1171,7 @@ internal sealed class FenetrePrincipale : Form
     }
     if (oui)
     {
-      minuterie.Interval = Math.Max(20, trames[Math.Clamp(position, 0, trames.Count - 1)].Duree);
+      minuterie.Interval = Math.Max(Moteur.DureeMin, trames[Math.Clamp(position, 0, trames.Count - 1)].Duree);
       minuterie.Start();
     }
     else
